@@ -13,9 +13,10 @@ namespace Diandu
 {
     internal static class DesktopUpdateService
     {
-        private const string AppConfigUrl = "https://config.example/api/desktop/app-config";
+        private static readonly string ConfigRootUrl = (Environment.GetEnvironmentVariable("DIANDU_CONFIG_ROOT") ?? "https://config.example").Trim().TrimEnd('/');
+        private static readonly string AppConfigUrl = ConfigRootUrl + "/api/desktop/app-config";
         private const int MaxAppConfigCharacters = 64 * 1024;
-        private const string VideoConfigUrl = "https://config.example/api/desktop/video/config";
+        private static readonly string VideoConfigUrl = ConfigRootUrl + "/api/desktop/video/config";
         private const int MaxVideoConfigCharacters = 256 * 1024;
 
         private static readonly HttpClient httpClient = new HttpClient
@@ -306,6 +307,54 @@ namespace Diandu
         {
             await GetVideoConfigAsync().ConfigureAwait(false);
             return cachedBookConfig;
+        }
+
+        //// 按配置生成请求：query 进入地址，params 进入 POST 请求体；{name} 由 values 填写 ////
+        internal static HttpRequestMessage CreateVideoRequest(DesktopVideoRequestConfig config, string url, IDictionary<string, string> values)
+        {
+            string method = string.IsNullOrWhiteSpace(config.Method) ? "GET" : config.Method.Trim().ToUpperInvariant();
+            HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), AppendRequestQuery(url, config.Query, values));
+            if (method != "GET" && config.Parameters != null)
+            {
+                Dictionary<string, string> body = new Dictionary<string, string>();
+                foreach (KeyValuePair<string, object> parameter in config.Parameters)
+                {
+                    body[parameter.Key] = FillRequestTemplate(parameter.Value, values);
+                }
+
+                request.Content = string.Equals(config.BodyType, "json", StringComparison.OrdinalIgnoreCase)
+                    ? (HttpContent)new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
+                    : new FormUrlEncodedContent(body);
+            }
+
+            return request;
+        }
+
+        internal static string AppendRequestQuery(string url, Dictionary<string, object> query, IDictionary<string, string> values)
+        {
+            if (query == null || query.Count == 0)
+            {
+                return url;
+            }
+
+            List<string> parts = new List<string>();
+            foreach (KeyValuePair<string, object> parameter in query)
+            {
+                parts.Add(Uri.EscapeDataString(parameter.Key) + "=" + Uri.EscapeDataString(FillRequestTemplate(parameter.Value, values)));
+            }
+
+            return url + (url.IndexOf('?') >= 0 ? "&" : "?") + string.Join("&", parts);
+        }
+
+        internal static string FillRequestTemplate(object value, IDictionary<string, string> values)
+        {
+            string text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
+            foreach (KeyValuePair<string, string> pair in values)
+            {
+                text = text.Replace("{" + pair.Key + "}", pair.Value);
+            }
+
+            return text;
         }
 
         private static async Task<DesktopVideoConfigResponse> DownloadVideoConfigAsync()
@@ -606,6 +655,15 @@ namespace Diandu
 
         [JsonProperty("advertisement")]
         public DesktopAdvertisementInfo Advertisement { get; set; }
+    }
+
+    //// 应用配置中的公告与广告：程序暂未读取其内容 ////
+    internal sealed class DesktopNoticeInfo
+    {
+    }
+
+    internal sealed class DesktopAdvertisementInfo
+    {
     }
 
     internal sealed class DesktopVideoConfigResponse

@@ -1,4 +1,3 @@
-using APP;
 
 using NAudio.Wave;
 
@@ -16,8 +15,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
-using Diandu.ScanToReadOverlay;
-using Diandu.ScanToReadOverlay.Network;
 using static System.Net.WebRequestMethods;
 using Image = System.Drawing.Image;
 using Size = System.Drawing.Size;
