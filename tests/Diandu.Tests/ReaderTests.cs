@@ -59,7 +59,7 @@ namespace Diandu.Tests
             {
                 DiandutongBookInitResult book = Await<DiandutongBookInitResult>(client.LoadBookAsync("pep-cn-1a", CancellationToken.None));
                 Assert.Equal(new[] { 1, 2 }, book.Pages.Select(page => page.PageNum));
-                Assert.Equal("第 2 页    金木水火土", book.Pages[1].ToString());
+                Assert.Equal("第 2 页    识字 金木水火土", book.Pages[1].ToString());
                 Assert.Equal(0, book.FirstPage.PageIndex);
                 Assert.Equal(ServerRoot + "/pages/pep-cn-1a/1.png", book.FirstPage.ImageUrl);
 
