@@ -10,6 +10,7 @@ namespace Diandu
             {
                 coverLoadCancellation.Cancel();
                 DisposeVideoListFontResources();
+                foreach (System.Drawing.Font font in responsiveFontResources.Values) font.Dispose();
                 httpClient.Dispose();
                 if (components != null) components.Dispose();
             }
