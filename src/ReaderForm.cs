@@ -1067,7 +1067,8 @@ namespace Diandu
             int index = currentHotspotIndex;
             currentHotspotIndex++;
 
-            if (!await PlayHotspotAudioAsync(index))
+            // 加载期间点了别的热点或取消了复读，这次加载只是被取代，不算失败
+            if (!await PlayHotspotAudioAsync(index) && isRepeating)
             {
                 ShowToast("复读失败，请取消后重试。", 2000);
                 StopRepeatMode();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Xunit;
@@ -41,6 +42,30 @@ namespace Diandu.Tests
             PumpUntil(() => Get<Button>(reader, "buttonDirectory").Text == "目录 2/4");
             Await<bool>(Call(reader, "PlayHotspotAudioAsync", 2));
             Assert.Equal("这个热点没有音频。", Get<Label>(reader, "labelToast").Text);
+        }
+
+        [Fact]
+        public void ARepeatClipStillLoadingGivesWayToATappedHotspotOrToCancel()
+        {
+            ReaderForm reader = OpenReader("pep-en-1a");
+            PumpUntil(() => Get<PictureBox>(reader, "pictureBoxPage").Controls.OfType<HotspotControl>().Count() == 3);
+            SemaphoreSlim gate = Get<SemaphoreSlim>(reader, "audioLoadGate");
+            foreach (bool cancel in new[] { false, true })
+            {
+                Get<Button>(reader, "buttonRepeat").PerformClick();
+                PumpUntil(() => Get<bool>(reader, "isRepeating"));
+                Call(reader, "HandleHotspotClickAsync", 1);
+                gate.Wait();
+                Task repeat = (Task)Call(reader, "HandleHotspotClickAsync", 2);
+                Task tapped = cancel ? Task.CompletedTask : (Task)Call(reader, "HandleHotspotClickAsync", 0);
+                if (cancel) Get<Button>(reader, "buttonRepeat").PerformClick();
+                gate.Release();
+                PumpUntil(() => repeat.IsCompleted && tapped.IsCompleted);
+                Assert.NotEqual("复读失败，请取消后重试。", Get<Label>(reader, "labelToast").Text);
+                Assert.Equal(cancel ? "▶" : "❚❚", Get<Button>(reader, "buttonAudioPlay").Text);
+                Assert.Equal("复读", Get<Button>(reader, "buttonRepeat").Text);
+                PumpUntil(() => Get<Button>(reader, "buttonAudioPlay").Text == "▶");
+            }
         }
 
         [Fact]
