@@ -712,8 +712,8 @@ namespace Diandu
                 }
 
                 resourceWriteCount++;
-                var shouldInspectSettings = resourceWriteCount >= CleanupCheckInterval;
-                if (trackedResourceCacheBytes > MaximumResourceCacheBytes || shouldInspectSettings)
+                var isCleanupCheckDue = resourceWriteCount >= CleanupCheckInterval;
+                if (trackedResourceCacheBytes > MaximumResourceCacheBytes || isCleanupCheckDue)
                 {
                     resourceWriteCount = 0;
                     CleanupResourceCacheCore();

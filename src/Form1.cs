@@ -171,7 +171,7 @@ namespace Diandu
         private void VideoAddButton_Click(object sender, EventArgs e)
         {
             Button button = sender as Button;
-            DiandutongVideoItem video = sender is Button ? ((Button)sender).Tag as DiandutongVideoItem : null;
+            DiandutongVideoItem video = button == null ? null : button.Tag as DiandutongVideoItem;
             if (button == null || video == null || string.IsNullOrWhiteSpace(video.Id)) return;
             try
             {
@@ -280,8 +280,7 @@ namespace Diandu
 
             flowLayoutPanel1.Controls.Add(panel);
             flowLayoutPanel1.SetFlowBreak(panel, true);
-            int availableWidth = GetVideoListAvailableWidth();
-            panel.Width = availableWidth;
+            panel.Width = GetVideoListAvailableWidth();
             flowLayoutPanel1.AutoScrollPosition = new Point(0, 0);
         }
 

@@ -766,7 +766,7 @@ namespace Diandu
             }
 
             buttonAudioPlay.Text = "▶";
-            trackBarAudio.Value = 1000;
+            trackBarAudio.Value = trackBarAudio.Maximum;
         }
 
         private async void buttonAudioPlay_Click(object sender, EventArgs e)
@@ -869,9 +869,7 @@ namespace Diandu
                 return;
             }
 
-            string text = NormalizeTranslationText(translation);
-
-            labelTranslation.Text = text;
+            labelTranslation.Text = NormalizeTranslationText(translation);
             translationPanel.Visible = true;
             PositionFloatingControls();
         }
