@@ -637,10 +637,6 @@ namespace Diandu
 
     internal sealed class DesktopAppConfigResponse
     {
-        public DesktopAppConfigResponse()
-        {
-        }
-
         [JsonProperty("code")]
         public int Code { get; set; }
 
@@ -668,10 +664,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoConfigResponse
     {
-        public DesktopVideoConfigResponse()
-        {
-        }
-
         [JsonProperty("code")]
         public int Code { get; set; }
 
@@ -684,10 +676,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoConfigData
     {
-        public DesktopVideoConfigData()
-        {
-        }
-
         [JsonProperty("schemaVersion")]
         public int SchemaVersion { get; set; }
 
@@ -700,10 +688,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoConfig
     {
-        public DesktopVideoConfig()
-        {
-        }
-
         [JsonProperty("version")]
         public string Version { get; set; }
 
@@ -728,10 +712,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoNetworkConfig
     {
-        public DesktopVideoNetworkConfig()
-        {
-        }
-
         [JsonProperty("timeoutMs")]
         public int TimeoutMs { get; set; }
 
@@ -741,10 +721,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoUrlsConfig
     {
-        public DesktopVideoUrlsConfig()
-        {
-        }
-
         [JsonProperty("root")]
         public string Root { get; set; }
 
@@ -757,10 +733,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoListConfig
     {
-        public DesktopVideoListConfig()
-        {
-        }
-
         [JsonProperty("enabled")]
         public bool Enabled { get; set; }
 
@@ -782,10 +754,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoEpisodesConfig
     {
-        public DesktopVideoEpisodesConfig()
-        {
-        }
-
         [JsonProperty("enabled")]
         public bool Enabled { get; set; }
 
@@ -801,10 +769,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoPlayConfig
     {
-        public DesktopVideoPlayConfig()
-        {
-        }
-
         [JsonProperty("enabled")]
         public bool Enabled { get; set; }
 
@@ -823,10 +787,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoRequestConfig
     {
-        public DesktopVideoRequestConfig()
-        {
-        }
-
         [JsonProperty("method")]
         public string Method { get; set; }
 
@@ -845,10 +805,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoResponseConfig
     {
-        public DesktopVideoResponseConfig()
-        {
-        }
-
         [JsonProperty("errorPath")]
         public string ErrorPath { get; set; }
 
@@ -870,10 +826,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoItemConfig
     {
-        public DesktopVideoItemConfig()
-        {
-        }
-
         [JsonProperty("idPath")]
         public string IdPath { get; set; }
 
@@ -892,10 +844,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoFilterConfig
     {
-        public DesktopVideoFilterConfig()
-        {
-        }
-
         [JsonProperty("minimumCount")]
         public int MinimumCount { get; set; }
 
@@ -908,10 +856,6 @@ namespace Diandu
 
     internal sealed class DesktopVideoHtmlConfig
     {
-        public DesktopVideoHtmlConfig()
-        {
-        }
-
         [JsonProperty("itemClass")]
         public string ItemClass { get; set; }
 
@@ -927,10 +871,6 @@ namespace Diandu
 
     internal sealed class DesktopBookConfig
     {
-        public DesktopBookConfig()
-        {
-        }
-
         [JsonProperty("version")]
         public string Version { get; set; }
 
@@ -949,10 +889,6 @@ namespace Diandu
 
     internal sealed class DesktopBookNetworkConfig
     {
-        public DesktopBookNetworkConfig()
-        {
-        }
-
         [JsonProperty("timeoutMs")]
         public int TimeoutMs { get; set; }
 
@@ -962,10 +898,6 @@ namespace Diandu
 
     internal sealed class DesktopBookUrlsConfig
     {
-        public DesktopBookUrlsConfig()
-        {
-        }
-
         [JsonProperty("root")]
         public string Root { get; set; }
 
@@ -981,10 +913,6 @@ namespace Diandu
 
     internal sealed class DesktopBookListConfig
     {
-        public DesktopBookListConfig()
-        {
-        }
-
         [JsonProperty("request")]
         public DesktopBookListRequestConfig Request { get; set; }
 
@@ -997,10 +925,6 @@ namespace Diandu
 
     internal sealed class DesktopBookListRequestConfig
     {
-        public DesktopBookListRequestConfig()
-        {
-        }
-
         [JsonProperty("method")]
         public string Method { get; set; }
 
@@ -1010,10 +934,6 @@ namespace Diandu
 
     internal sealed class DesktopBookListResponseConfig
     {
-        public DesktopBookListResponseConfig()
-        {
-        }
-
         [JsonProperty("codePath")]
         public string CodePath { get; set; }
 
@@ -1029,10 +949,6 @@ namespace Diandu
 
     internal sealed class DesktopBookItemConfig
     {
-        public DesktopBookItemConfig()
-        {
-        }
-
         [JsonProperty("idPath")]
         public string IdPath { get; set; }
 
@@ -1054,10 +970,6 @@ namespace Diandu
 
     internal sealed class DesktopUpdateInfo
     {
-        public DesktopUpdateInfo()
-        {
-        }
-
         [JsonProperty("enabled")]
         public bool Enabled { get; set; }
 
